@@ -1,0 +1,18 @@
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    // Opens the WCF channel to the Kactus application server at net.tcp://host:port/<contract name>.
+    public class ServiceWrapper<T>
+    {
+        public T Channel { get; private set; }
+
+        public ServiceWrapper(string valueA, string valueB)
+        {
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            EndpointAddress address = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name);
+            Channel = new ChannelFactory<T>(binding, address).CreateChannel();
+        }
+    }
+}
