@@ -20,6 +20,7 @@ namespace KBpRopuiBD.ServiceReference
         object AS_DataRequest(string ProviderName, object[] Data);
 
         [OperationContract(Action = "http://kactus/IKBpRopuiWCF/AS_GetProviderNames", ReplyAction = "http://kactus/IKBpRopuiWCF/AS_GetProviderNamesResponse")]
+        [ServiceKnownType(typeof(object[]))]
         object AS_GetProviderNames();
 
         [OperationContract(Action = "http://kactus/IKBpRopuiWCF/AS_GetParams", ReplyAction = "http://kactus/IKBpRopuiWCF/AS_GetParamsResponse")]
