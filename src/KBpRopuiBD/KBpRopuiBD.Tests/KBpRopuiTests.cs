@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using KBpRopuiBD.ServiceReference;
 using Xunit;
 
 namespace KBpRopuiBD.Tests
@@ -21,6 +23,26 @@ namespace KBpRopuiBD.Tests
             if (tabla != null)
                 Assert.Equal(0, kactus.EjecutarSQL(new object[] { "create table " + tabla + " (codigo, nombre); insert into " + tabla + " values (1, 'uno'), (2, 'dos'), (3, 'tres')" }, out datos, out error));
             return kactus;
+        }
+
+        // A channel whose answers come too late: the server runs each call, then the client times out.
+        public class CanalLento : DispatchProxy
+        {
+            public IKBpRopuiWCF Canal;
+
+            protected override object Invoke(MethodInfo metodo, object[] argumentos)
+            {
+                metodo.Invoke(Canal, argumentos);
+                throw new TimeoutException();
+            }
+        }
+
+        static void RespuestaTardia(KBpRopui kactus)
+        {
+            FieldInfo com = typeof(KBpRopui).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            IKBpRopuiWCF lento = DispatchProxy.Create<IKBpRopuiWCF, CanalLento>();
+            ((CanalLento)lento).Canal = (IKBpRopuiWCF)com.GetValue(kactus);
+            com.SetValue(kactus, lento);
         }
 
         [Fact]
@@ -49,6 +71,10 @@ namespace KBpRopuiBD.Tests
             Assert.Equal(new object[] { new object[] { 2L, "dos" } }, filas);
             Assert.Equal(1, kactus.EjecutarSQL(new object[] { "selec 1" }, out filas, out error));
             Assert.Contains("syntax error", error);
+            RespuestaTardia(kactus);
+            Assert.Throws<COMException>(() => kactus.EjecutarSQL(new object[] { "insert into sql values (4, 'cuatro')" }, out filas, out error));
+            kactus.EjecutarSQL(new object[] { "select count(*) from sql where codigo = 4" }, out filas, out error);
+            Assert.Equal(new object[] { new object[] { 1L } }, filas);
         }
 
         [Fact]
@@ -78,6 +104,10 @@ namespace KBpRopuiBD.Tests
             Assert.Equal(0, errores);
             kactus.EjecutarSQL(new object[] { "select nombre from cambios where codigo > 3" }, out object filas, out string error);
             Assert.Equal(new object[] { new object[] { "cuatro" }, new object[] { "cinco" } }, filas);
+            RespuestaTardia(kactus);
+            Assert.Throws<COMException>(() => kactus.AS_ApplyUpdates("cambios", new object[] { new object[] { 9, "nueve" } }, -1, out errores, ref dueno));
+            kactus.EjecutarSQL(new object[] { "select count(*) from cambios where codigo = 9" }, out filas, out error);
+            Assert.Equal(new object[] { new object[] { 1L } }, filas);
         }
 
         [Fact]
@@ -165,6 +195,8 @@ namespace KBpRopuiBD.Tests
                 Assert.Throws<COMException>(() => kactus.BuscarFechaServidor());
                 e = Assert.Throws<COMException>(() => kactus.Generic(new object[] { 1 }, out datos));
                 Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+                e = Assert.Throws<COMException>(() => kactus.EjecutarSQL(new object[] { "select 5" }, out filas, out error));
+                Assert.Contains(propio.Puerto, e.Message);
                 kactus.Dispose();
             }
         }

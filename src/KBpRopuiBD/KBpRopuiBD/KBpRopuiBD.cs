@@ -68,15 +68,7 @@ namespace KBpRopuiBD
             catch (TimeoutException e)
             {
                 InicializaServer();
-                object val = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (val == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return val;
-                }
+                throw new COMException(e.GetType().FullName + e.Message);
             }
             catch (Exception exception)
             {
@@ -322,13 +314,13 @@ namespace KBpRopuiBD
             {
                 p_data_out = 0;
                 p_txtError = exception.Message.ToString();
-                return 0;
+                return 1;
             }
             catch (TimeoutException exception)
             {
                 p_data_out = 0;
                 p_txtError = exception.Message.ToString();
-                return 0;
+                return 1;
             }
             catch (Exception exception)
             {
@@ -545,11 +537,7 @@ namespace KBpRopuiBD
             catch (TimeoutException e)
             {
                 InicializaServer();
-                object[] misDatos = (object[])pDataIN;
-                object[] salidaDatos;
-                int resultado = com.EjecutarSQL(misDatos, out salidaDatos, out pStError);
-                pDataOUT = salidaDatos;
-                return resultado;
+                throw new COMException(e.GetType().FullName + "  " + e.Message);
             }
             catch (Exception exception)
             {
