@@ -11,7 +11,7 @@ namespace KBpRopuiBD
     [Guid("2D9E0C66-29E6-45AC-A58D-C5ACDB86C613")]
     public interface IKBpRopui
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
@@ -262,8 +262,8 @@ namespace KBpRopuiBD
         Object g_data_in;
         Object g_data_out;       
         String g_Txterror;
-        String g_valueA;
-        String g_valueB;
+        String g_host;
+        String g_port;
 
         //Mensaje de error cuando superado el timout 
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
@@ -276,19 +276,19 @@ namespace KBpRopuiBD
 
         void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
 
-            com = new ServiceWrapper<IKBpRopuiWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKBpRopuiWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, System.EventArgs e)

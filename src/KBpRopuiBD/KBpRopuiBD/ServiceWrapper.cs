@@ -7,11 +7,11 @@ namespace KactusDiscovery
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             binding.MaxReceivedMessageSize = int.MaxValue;
-            EndpointAddress address = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name);
+            EndpointAddress address = new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name);
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
         }
     }
