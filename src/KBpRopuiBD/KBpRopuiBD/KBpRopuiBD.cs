@@ -148,7 +148,7 @@ namespace KBpRopuiBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -173,7 +173,7 @@ namespace KBpRopuiBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -198,7 +198,7 @@ namespace KBpRopuiBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -223,7 +223,7 @@ namespace KBpRopuiBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -251,7 +251,7 @@ namespace KBpRopuiBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -266,7 +266,7 @@ namespace KBpRopuiBD
         String g_port;
 
         //Mensaje de error cuando superado el timout 
-        string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        string MensajeInactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         IKBpRopuiWCF com;
 
@@ -354,11 +354,11 @@ namespace KBpRopuiBD
             }
             catch (ServiceModel.CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -378,11 +378,11 @@ namespace KBpRopuiBD
             }
             catch (ServiceModel.CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -402,11 +402,11 @@ namespace KBpRopuiBD
             }
             catch (ServiceModel.CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -431,11 +431,11 @@ namespace KBpRopuiBD
             }
             catch (ServiceModel.CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -457,11 +457,11 @@ namespace KBpRopuiBD
             }
             catch (ServiceModel.CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exception)
             {
@@ -482,11 +482,11 @@ namespace KBpRopuiBD
             }
             catch (ServiceModel.CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exception)
             {
