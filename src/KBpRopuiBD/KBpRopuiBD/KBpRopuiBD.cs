@@ -85,7 +85,7 @@ namespace KBpRopuiBD
                 Params = "";
 
             object[] parametros;
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
                 parametros = (object[])Params;
             else
             {
@@ -313,13 +313,13 @@ namespace KBpRopuiBD
             catch (ServiceModel.CommunicationException exception)
             {
                 p_data_out = 0;
-                p_txtError = exception.Message.ToString();
+                p_txtError = exception.Message;
                 return 1;
             }
             catch (TimeoutException exception)
             {
                 p_data_out = 0;
-                p_txtError = exception.Message.ToString();
+                p_txtError = exception.Message;
                 return 1;
             }
             catch (Exception exception)
@@ -448,8 +448,7 @@ namespace KBpRopuiBD
             try
             {
                 object[] vDataIN = (object[])pDataIN;
-                int result = com.GenerarRMT(vDataIN);
-                return result;
+                return com.GenerarRMT(vDataIN);
             }
             catch (ServiceModel.FaultException exception)
             {
